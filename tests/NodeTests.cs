@@ -1,0 +1,247 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.ServiceModel;
+using System.Threading;
+using System.Windows.Forms;
+using FailoverTester;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FailoverTester.Tests
+{
+    /// <summary>
+    /// One node per test, run by the program's own Form1; the peer is played by the test.
+    /// </summary>
+    public class NodeTests : IDisposable
+    {
+        private static readonly Uri NodeUri = new Uri("http://localhost:18001/node");
+        private static readonly Uri PeerUri = new Uri("http://localhost:18002/peer");
+        private readonly Form1 _form;
+        private readonly Peer _peer = new Peer();
+        private ServiceHost _peerHost;
+
+        public NodeTests()
+        {
+            _form = new Form1(NodeUri.ToString(), new[] { PeerUri.ToString() });
+            _form.Show();
+        }
+
+        public void Dispose()
+        {
+            if (Find<Button>("btnStop").Enabled)
+            {
+                Click("btnStop");
+            }
+            // Lets the calls that the node's threads still queue on the window land before it goes.
+            Pump(() => false, 1);
+            _form.Dispose();
+            if (_peerHost != null)
+            {
+                _peerHost.Close();
+            }
+        }
+
+        [Fact]
+        public void WindowOpensFromArguments()
+        {
+            Assert.Equal(NodeUri.ToString(), Find<TextBox>("textBoxCurrentSystemUri").Text);
+            Assert.Equal(0, Row.ImageIndex);
+            Assert.Equal(new[] { "", PeerUri.ToString(), "Disconnected", "-" }, Row.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
+            Assert.True(Find<Button>("btnStart").Enabled);
+        }
+
+        [Fact]
+        public void AddRefusesMalformedUriAndAddsValidOne()
+        {
+            var textBox = Find<TextBox>("textBoxNewSystemUri");
+            textBox.Focus();
+            textBox.Text = "x";
+            Click("btnAdd");
+            Assert.Single(Rows);
+            Assert.NotEmpty(((ErrorProvider)typeof(Form1).GetField("errorProvider1", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(_form)).GetError(textBox));
+
+            textBox.Text = "http://localhost:18003/other";
+            Click("btnAdd");
+            Assert.Equal("http://localhost:18003/other", Rows[1].SubItems[1].Text);
+        }
+
+        [Fact]
+        public void StartedNodeShowsPeerHeartBeat()
+        {
+            Click("btnStart");
+            Assert.Contains("Creating host", Log);
+            Client().HeartBeat(Message(State.Activated));
+            WaitFor(() => Row.SubItems[2].Text == "Activated");
+            Assert.Equal(2, Row.ImageIndex);
+            Assert.NotEqual("-", Row.SubItems[3].Text);
+        }
+
+        [Fact]
+        public void ActivateDeactivatesPeerAndReleasesLock()
+        {
+            StartWithPeer();
+            Click("btnActivate");
+            WaitFor(() => Find<Button>("btnActivate").Text == "Deactivate");
+            Assert.Contains("Lock Aprooved by all nodes", Log);
+            Assert.Contains("System was activated", Log);
+            WaitFor(() => _peer.Calls.Contains("ReleaseLock"));
+            Assert.Equal(new[] { "AcquireLock", "Deactivate", "ReleaseLock" }, _peer.Calls);
+            WaitFor(() => _peer.LastHeartBeat.State == State.Activated);
+        }
+
+        [Fact]
+        public void RefusedLockLeavesNodeDeactivated()
+        {
+            StartWithPeer();
+            _peer.LockAnswer = () => false;
+            Click("btnActivate");
+            WaitFor(() => Log.Contains("Lock was not received"));
+            Assert.Equal("Activate", Find<Button>("btnActivate").Text);
+            Assert.DoesNotContain("Deactivate", _peer.Calls);
+        }
+
+        [Fact]
+        public void AcquireLockIsRefusedOnlyWhileNodeActivates()
+        {
+            StartWithPeer();
+            Assert.True(Client().AcquireLock(Message(State.Deactivated)));
+            bool? answerWhileActivating = null;
+            _peer.LockAnswer = () =>
+            {
+                answerWhileActivating = Client().AcquireLock(Message(State.Deactivated));
+                return false;
+            };
+            Click("btnActivate");
+            WaitFor(() => answerWhileActivating.HasValue);
+            Assert.False(answerWhileActivating.Value);
+        }
+
+        [Fact]
+        public void DeactivateTurnsNodeBackToDeactivated()
+        {
+            StartWithPeer();
+            Click("btnActivate");
+            WaitFor(() => Find<Button>("btnActivate").Text == "Deactivate" && Cursor.Current == Cursors.Default);
+            Click("btnActivate");
+            WaitFor(() => Find<Button>("btnActivate").Text == "Activate");
+            Assert.Contains("Deactivating", Log);
+            Assert.Contains("System was deactivated", Log);
+            WaitFor(() => _peer.LastHeartBeat.State == State.Deactivated);
+        }
+
+        [Fact]
+        public void StoppedNodeNoLongerAnswers()
+        {
+            StartWithPeer();
+            Click("btnStop");
+            Assert.ThrowsAny<CommunicationException>(() => Client().HeartBeat(Message(State.Deactivated)));
+            Assert.True(Find<Button>("btnStart").Enabled);
+        }
+
+        private void StartWithPeer()
+        {
+            _peerHost = new ServiceHost(_peer, PeerUri);
+            _peerHost.AddServiceEndpoint(typeof(IFailoverService), new BasicHttpBinding(), string.Empty);
+            _peerHost.Open();
+            Click("btnStart");
+            WaitFor(() => _peer.LastHeartBeat != null);
+        }
+
+        private T Find<T>(string name) where T : Control
+        {
+            return (T)_form.Controls.Find(name, true).Single();
+        }
+
+        /// <summary>
+        /// As a mouse click: the button takes the focus first, which a box that fails validation refuses.
+        /// </summary>
+        private void Click(string name)
+        {
+            var button = Find<Button>(name);
+            if (button.Focus())
+            {
+                button.PerformClick();
+            }
+            Application.DoEvents();
+        }
+
+        private ListView.ListViewItemCollection Rows
+        {
+            get { return Find<ListView>("listView1").Items; }
+        }
+
+        private ListViewItem Row
+        {
+            get { return Rows[0]; }
+        }
+
+        private string[] Log
+        {
+            get { return Find<ListBox>("listBox1").Items.Cast<string>().Select(entry => entry.Substring(entry.IndexOf(" - ") + 3)).ToArray(); }
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            Assert.True(Pump(condition, 10), "timed out");
+        }
+
+        private static bool Pump(Func<bool> condition, int seconds)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!condition() && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return condition();
+        }
+
+        private static IFailoverService Client()
+        {
+            return new ChannelFactory<IFailoverService>(new BasicHttpBinding(), new EndpointAddress(NodeUri)).CreateChannel();
+        }
+
+        private static FailoverMessageArgs Message(State state)
+        {
+            return new FailoverMessageArgs { SourceUri = PeerUri, State = state, TimeStamp = new LogicalVectorClock(new[] { NodeUri, PeerUri }) };
+        }
+    }
+
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class Peer : IFailoverService
+    {
+        public readonly ConcurrentQueue<string> Calls = new ConcurrentQueue<string>();
+        public Func<bool> LockAnswer = () => true;
+        public volatile FailoverMessageArgs LastHeartBeat;
+
+        public void HeartBeat(FailoverMessageArgs args)
+        {
+            LastHeartBeat = args;
+        }
+
+        public bool AcquireLock(FailoverMessageArgs args)
+        {
+            Calls.Enqueue("AcquireLock");
+            return LockAnswer();
+        }
+
+        public bool Deactivate(FailoverMessageArgs args)
+        {
+            Calls.Enqueue("Deactivate");
+            return true;
+        }
+
+        public bool Activate(FailoverMessageArgs args)
+        {
+            Calls.Enqueue("Activate");
+            return true;
+        }
+
+        public void ReleaseLock(FailoverMessageArgs args)
+        {
+            Calls.Enqueue("ReleaseLock");
+        }
+    }
+}
