@@ -196,7 +196,8 @@ namespace FailoverTester
 
                     if (@object == null)
                     {
-                        @object = _clientsFactory.CreateChannel(new EndpointAddress(state.Uri), state.Uri);
+                        // A channel of its own factory: aborting a failed channel may dispose its factory.
+                        @object = new ChannelFactory<IFailoverService>(_clientsFactory.Endpoint.Binding).CreateChannel(new EndpointAddress(state.Uri), state.Uri);
                     }
 
                     var legacyObject = (ICommunicationObject) @object;
@@ -400,6 +401,11 @@ namespace FailoverTester
             _log.Info("Disposing system");
             _host.Close(TimeSpan.FromSeconds(30));
             _hertBetCancellationToken.Cancel(false);
+            FailoverServiceMediator.Instance.HeartBeatArrived -= OnHeartBeatArrived;
+            FailoverServiceMediator.Instance.AcquireLock -= OnAquireLock;
+            FailoverServiceMediator.Instance.ReleaseLock -= OnReleaseLock;
+            FailoverServiceMediator.Instance.Activate -= OnActivate;
+            FailoverServiceMediator.Instance.Deactivate -= OnDeactivate;
             foreach (var failoverService in _failoverServiceClientByClientId.Values)
             {
                 try

@@ -72,7 +72,7 @@ namespace FailoverTester.Tests
         {
             Click("btnStart");
             Assert.Contains("Creating host", Log);
-            Client().HeartBeat(Message(State.Activated));
+            Client().HeartBeat(Message(PeerUri, State.Activated));
             WaitFor(() => Row.SubItems[2].Text == "Activated");
             Assert.Equal(2, Row.ImageIndex);
             Assert.NotEqual("-", Row.SubItems[3].Text);
@@ -106,11 +106,11 @@ namespace FailoverTester.Tests
         public void AcquireLockIsRefusedOnlyWhileNodeActivates()
         {
             StartWithPeer();
-            Assert.True(Client().AcquireLock(Message(State.Deactivated)));
+            Assert.True(Client().AcquireLock(Message(PeerUri, State.Deactivated)));
             bool? answerWhileActivating = null;
             _peer.LockAnswer = () =>
             {
-                answerWhileActivating = Client().AcquireLock(Message(State.Deactivated));
+                answerWhileActivating = Client().AcquireLock(Message(PeerUri, State.Deactivated));
                 return false;
             };
             Click("btnActivate");
@@ -136,17 +136,44 @@ namespace FailoverTester.Tests
         {
             StartWithPeer();
             Click("btnStop");
-            Assert.ThrowsAny<CommunicationException>(() => Client().HeartBeat(Message(State.Deactivated)));
+            Assert.ThrowsAny<CommunicationException>(() => Client().HeartBeat(Message(PeerUri, State.Deactivated)));
             Assert.True(Find<Button>("btnStart").Enabled);
+        }
+
+        [Fact]
+        public void PeerThatComesUpLaterReceivesHeartBeats()
+        {
+            Click("btnStart");
+            WaitFor(() => Row.SubItems[2].Text == "DisConnected");
+            HostPeer();
+            WaitFor(() => _peer.LastHeartBeat != null);
+        }
+
+        [Fact]
+        public void RestartWithEditedPeerListAnswersNewPeer()
+        {
+            var other = new Uri("http://localhost:18003/other");
+            Click("btnStart");
+            Click("btnStop");
+            Find<TextBox>("textBoxNewSystemUri").Text = other.ToString();
+            Click("btnAdd");
+            Click("btnStart");
+            // Throws a FaultException when a handler of the stopped node still runs.
+            Client().HeartBeat(Message(other, State.Deactivated));
         }
 
         private void StartWithPeer()
         {
+            HostPeer();
+            Click("btnStart");
+            WaitFor(() => _peer.LastHeartBeat != null);
+        }
+
+        private void HostPeer()
+        {
             _peerHost = new ServiceHost(_peer, PeerUri);
             _peerHost.AddServiceEndpoint(typeof(IFailoverService), new BasicHttpBinding(), string.Empty);
             _peerHost.Open();
-            Click("btnStart");
-            WaitFor(() => _peer.LastHeartBeat != null);
         }
 
         private T Find<T>(string name) where T : Control
@@ -203,9 +230,9 @@ namespace FailoverTester.Tests
             return new ChannelFactory<IFailoverService>(new BasicHttpBinding(), new EndpointAddress(NodeUri)).CreateChannel();
         }
 
-        private static FailoverMessageArgs Message(State state)
+        private static FailoverMessageArgs Message(Uri source, State state)
         {
-            return new FailoverMessageArgs { SourceUri = PeerUri, State = state, TimeStamp = new LogicalVectorClock(new[] { NodeUri, PeerUri }) };
+            return new FailoverMessageArgs { SourceUri = source, State = state, TimeStamp = new LogicalVectorClock(new[] { NodeUri, PeerUri }) };
         }
     }
 
