@@ -107,9 +107,9 @@ namespace FailoverTester
         {
             foreach (var o in listView1.Items.Cast<ListViewItem>())
             {
-                // Rows are matched on exact text against SourceUri.ToString(), so a peer's row
-                // only updates when its entered URI equals that string form.
-                if (o.SubItems[1].Text == systemEventArgs.SourceUri.ToString())
+                // Rows are matched as URIs, so a row entered without the trailing slash that
+                // SourceUri.ToString() adds still updates.
+                if (new Uri(o.SubItems[1].Text) == systemEventArgs.SourceUri)
                 {
                     if (systemEventArgs.IsConnected)
                     {
@@ -253,6 +253,11 @@ namespace FailoverTester
         {
             btnActivate.Text = _activate;
             WriteLog(DateTime.Now.TimeOfDay, "System was deactivated");
+        }
+
+        private void listView1_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            RefreshState();
         }
 
         private void btnRemove_Click(object sender, EventArgs e)
@@ -408,6 +413,7 @@ namespace FailoverTester
             // listView1
             // 
             listView1.Columns.AddRange(new[] { columnHeader1, columnHeader2, columnHeader4, columnHeader5 });
+            listView1.FullRowSelect = true;
             listView1.LargeImageList = largeImageList;
             listView1.Location = new Point(3, 124);
             listView1.Name = "listView1";
@@ -416,6 +422,7 @@ namespace FailoverTester
             listView1.TabIndex = 15;
             listView1.UseCompatibleStateImageBehavior = false;
             listView1.View = View.Details;
+            listView1.SelectedIndexChanged += listView1_SelectedIndexChanged;
             // 
             // columnHeader1
             // 

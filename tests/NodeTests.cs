@@ -17,14 +17,18 @@ namespace FailoverTester.Tests
     public class NodeTests : IDisposable
     {
         private static readonly Uri NodeUri = new Uri("http://localhost:18001/node");
-        private static readonly Uri PeerUri = new Uri("http://localhost:18002/peer");
+        /// <summary>
+        /// Entered without a path, as the URI check asks; the peer reports itself with a trailing slash.
+        /// </summary>
+        private const string PeerEntry = "http://localhost:18002";
+        private static readonly Uri PeerUri = new Uri(PeerEntry);
         private readonly Form1 _form;
         private readonly Peer _peer = new Peer();
         private ServiceHost _peerHost;
 
         public NodeTests()
         {
-            _form = new Form1(NodeUri.ToString(), new[] { PeerUri.ToString() });
+            _form = new Form1(NodeUri.ToString(), new[] { PeerEntry });
             _form.Show();
         }
 
@@ -48,7 +52,7 @@ namespace FailoverTester.Tests
         {
             Assert.Equal(NodeUri.ToString(), Find<TextBox>("textBoxCurrentSystemUri").Text);
             Assert.Equal(0, Row.ImageIndex);
-            Assert.Equal(new[] { "", PeerUri.ToString(), "Disconnected", "-" }, Row.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
+            Assert.Equal(new[] { "", PeerEntry, "Disconnected", "-" }, Row.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
             Assert.True(Find<Button>("btnStart").Enabled);
         }
 
@@ -68,7 +72,17 @@ namespace FailoverTester.Tests
         }
 
         [Fact]
-        public void StartedNodeShowsPeerHeartBeat()
+        public void SelectedRowIsRemoved()
+        {
+            Assert.False(Find<Button>("btnRemove").Enabled);
+            Row.Selected = true;
+            Click("btnRemove");
+            Assert.Empty(Rows);
+            Assert.False(Find<Button>("btnRemove").Enabled);
+        }
+
+        [Fact]
+        public void StartedNodeShowsHeartBeatOfPeerEnteredWithoutPath()
         {
             Click("btnStart");
             Assert.Contains("Creating host", Log);
