@@ -129,6 +129,7 @@ namespace FailoverTester
         {
             UpdateClock(e.TimeStamp);
             e.IsAprooved = true;
+            _currentSystem.State = State.Activated;
             Activated.BeginInvoke(this, e, null, null);
         }
 

@@ -146,6 +146,15 @@ namespace FailoverTester.Tests
         }
 
         [Fact]
+        public void ActivateCallActivatesNode()
+        {
+            StartWithPeer();
+            Assert.True(Client().Activate(Message(PeerUri, State.Deactivated)));
+            WaitFor(() => Find<Button>("btnActivate").Text == "Deactivate");
+            WaitFor(() => _peer.LastHeartBeat.State == State.Activated);
+        }
+
+        [Fact]
         public void StoppedNodeNoLongerAnswers()
         {
             StartWithPeer();
