@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using System.Windows.Forms;
-using FailoverTester;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -64,7 +64,7 @@ namespace FailoverTester.Tests
             textBox.Text = "x";
             Click("btnAdd");
             Assert.Single(Rows);
-            Assert.NotEmpty(((ErrorProvider)typeof(Form1).GetField("errorProvider1", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(_form)).GetError(textBox));
+            Assert.NotEmpty(((ErrorProvider)typeof(Form1).GetField("errorProvider1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_form)).GetError(textBox));
 
             textBox.Text = "http://localhost:18003/other";
             Click("btnAdd");
