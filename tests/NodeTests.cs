@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -86,7 +87,7 @@ namespace FailoverTester.Tests
         {
             Click("btnStart");
             Assert.Contains("Creating host", Log);
-            Client().HeartBeat(Message(PeerUri, State.Activated));
+            Call(client => client.HeartBeat(Message(PeerUri, State.Activated)));
             WaitFor(() => Row.SubItems[2].Text == "Activated");
             Assert.Equal(2, Row.ImageIndex);
             Assert.NotEqual("-", Row.SubItems[3].Text);
@@ -120,7 +121,7 @@ namespace FailoverTester.Tests
         public void AcquireLockIsRefusedOnlyWhileNodeActivates()
         {
             StartWithPeer();
-            Assert.True(Client().AcquireLock(Message(PeerUri, State.Deactivated)));
+            Assert.True(Call(client => client.AcquireLock(Message(PeerUri, State.Deactivated))));
             bool? answerWhileActivating = null;
             _peer.LockAnswer = () =>
             {
@@ -149,7 +150,7 @@ namespace FailoverTester.Tests
         public void ActivateCallActivatesNode()
         {
             StartWithPeer();
-            Assert.True(Client().Activate(Message(PeerUri, State.Deactivated)));
+            Assert.True(Call(client => client.Activate(Message(PeerUri, State.Deactivated))));
             WaitFor(() => Find<Button>("btnActivate").Text == "Deactivate");
             WaitFor(() => _peer.LastHeartBeat.State == State.Activated);
         }
@@ -159,7 +160,7 @@ namespace FailoverTester.Tests
         {
             StartWithPeer();
             Click("btnStop");
-            Assert.ThrowsAny<CommunicationException>(() => Client().HeartBeat(Message(PeerUri, State.Deactivated)));
+            Assert.ThrowsAny<CommunicationException>(() => Call(client => client.HeartBeat(Message(PeerUri, State.Deactivated))));
             Assert.True(Find<Button>("btnStart").Enabled);
         }
 
@@ -182,7 +183,7 @@ namespace FailoverTester.Tests
             Click("btnAdd");
             Click("btnStart");
             // Throws a FaultException when a handler of the stopped node still runs.
-            Client().HeartBeat(Message(other, State.Deactivated));
+            Call(client => client.HeartBeat(Message(other, State.Deactivated)));
         }
 
         private void StartWithPeer()
@@ -246,6 +247,26 @@ namespace FailoverTester.Tests
                 Thread.Sleep(20);
             }
             return condition();
+        }
+
+        /// <summary>
+        /// Calls the node from another thread while this one, the window's, goes on pumping: the
+        /// node's handlers wait on the window.
+        /// </summary>
+        private static T Call<T>(Func<IFailoverService, T> operation)
+        {
+            var call = Task.Run(() => operation(Client()));
+            Pump(() => call.IsCompleted, 70);
+            return call.GetAwaiter().GetResult();
+        }
+
+        private static void Call(Action<IFailoverService> operation)
+        {
+            Call(client =>
+            {
+                operation(client);
+                return true;
+            });
         }
 
         private static IFailoverService Client()
