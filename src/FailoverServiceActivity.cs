@@ -241,10 +241,16 @@ namespace FailoverTester
 
         public void ActivateCurrentSystem()
         {
+            var lockTaken = false;
             try
             {
                 WriteLog("Activating System");
-                Monitor.TryEnter(_syncObject, 30000);
+                Monitor.TryEnter(_syncObject, 30000, ref lockTaken);
+                if (!lockTaken)
+                {
+                    WriteLog("Lock was not received");
+                    return;
+                }
                 _isLockBusy = true;
 
                 var result = _failoverServiceClientByClientId.AsParallel().All(pair => TryAcquireLock(pair.Key, pair.Value));
@@ -281,11 +287,14 @@ namespace FailoverTester
             }
             finally
             {
-                Monitor.Exit(_syncObject);
-                _isLockBusy = false;
-                Parallel.ForEach(_failoverServiceClientByClientId,
-                                    pair =>
-                                    TryReleaseLock(pair.Key, pair.Value));
+                if (lockTaken)
+                {
+                    Monitor.Exit(_syncObject);
+                    _isLockBusy = false;
+                    Parallel.ForEach(_failoverServiceClientByClientId,
+                                        pair =>
+                                        TryReleaseLock(pair.Key, pair.Value));
+                }
             }
         }
 
@@ -349,8 +358,17 @@ namespace FailoverTester
                 SourceUri = _currentSystem.Uri,
                 State = _currentSystem.State
             };
-            _currentClock[_currentSystem.Uri]++;
-            failoverMessageArgs.TimeStamp = _currentClock;
+            lock (_currentClock)
+            {
+                _currentClock[_currentSystem.Uri]++;
+                // Each message carries its own copy, so later ticks don't change one not yet sent.
+                var timeStamp = new LogicalVectorClock(_currentClock.GetKeys());
+                foreach (var uri in _currentClock.GetKeys())
+                {
+                    timeStamp[uri] = _currentClock[uri];
+                }
+                failoverMessageArgs.TimeStamp = timeStamp;
+            }
             return failoverMessageArgs;
         }
 
@@ -359,33 +377,40 @@ namespace FailoverTester
         /// </summary>
         private void UpdateClock(LogicalVectorClock clock)
         {
-            var otherUris = clock.GetKeys().Where(uri => uri != _currentSystem.Uri).ToList();
-
-            var shoudUpdateTimestamp = otherUris.All(uri => clock[uri] > _currentClock[uri]);
-            var concurrentTimestamps = otherUris.All(uri => clock[uri] <= _currentClock[uri]);
-
-            _log.DebugFormat("Current Clock before update {0}", _currentClock);
-            _log.DebugFormat("Other Clock  {0}", clock);
-
-            if (shoudUpdateTimestamp)
+            lock (_currentClock)
             {
-                _log.Debug("Timestamp should be updated ");
-                foreach (var uri in otherUris)
+                var otherUris = clock.GetKeys().Where(uri => uri != _currentSystem.Uri).ToList();
+
+                var shoudUpdateTimestamp = otherUris.All(uri => clock[uri] > _currentClock[uri]);
+                var concurrentTimestamps = otherUris.All(uri => clock[uri] <= _currentClock[uri]);
+
+                _log.DebugFormat("Current Clock before update {0}", _currentClock);
+                _log.DebugFormat("Other Clock  {0}", clock);
+
+                if (shoudUpdateTimestamp)
                 {
-                    if (uri != _currentSystem.Uri)
+                    _log.Debug("Timestamp should be updated ");
+                    foreach (var uri in otherUris)
                     {
-                        _currentClock[uri] = clock[uri];
+                        if (uri != _currentSystem.Uri)
+                        {
+                            _currentClock[uri] = clock[uri];
+                        }
+                    }
+                    _log.DebugFormat("Clock after update {0}", _currentClock);
+                }
+                else if (!concurrentTimestamps)
+                {
+                    _log.WarnFormat("Concurrent timestamp");
+                    foreach (var uri in otherUris)
+                    {
+                        _currentClock[uri] = Math.Max(_currentClock[uri], clock[uri]);
                     }
                 }
-                _log.DebugFormat("Clock after update {0}", _currentClock);
-            }
-            else if (!concurrentTimestamps)
-            {
-                _log.WarnFormat("Concurrent timestamp");
-            }
-            else
-            {
-                _log.Debug("No need to update timestamp ");
+                else
+                {
+                    _log.Debug("No need to update timestamp ");
+                }
             }
         }
 

@@ -154,7 +154,7 @@ namespace FailoverTester
             {
                 errorProvider1.Clear();
             }
-            else if (!Regex.IsMatch(textBox.Text, @"^http(s)?://([\w-]+.)+[\w-]+(/[\w- ./?%&=])?$"))
+            else if (!Regex.IsMatch(textBox.Text, @"^http(s)?://([\w-]+\.)*[\w-]+(:\d+)?(/[\w- ./?%&=]*)?$"))
             {
                 // Cancelling validation keeps focus in the box until the text matches.
                 e.Cancel = true;
@@ -271,6 +271,11 @@ namespace FailoverTester
 
         protected override void Dispose(bool disposing)
         {
+            // Closing the window while started stops the node as Stop does.
+            if (disposing && _failoverServiceActivity != null)
+            {
+                _failoverServiceActivity.Dispose();
+            }
             if (disposing && components != null)
             {
                 components.Dispose();
@@ -368,6 +373,7 @@ namespace FailoverTester
             textBoxCurrentSystemUri.Name = "textBoxCurrentSystemUri";
             textBoxCurrentSystemUri.Size = new Size(492, 20);
             textBoxCurrentSystemUri.TabIndex = 8;
+            textBoxCurrentSystemUri.TextChanged += textBoxHostName_TextChanged;
             textBoxCurrentSystemUri.Validating += textBoxCurrentSystemPort_Validating;
             // 
             // label5

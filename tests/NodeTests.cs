@@ -35,7 +35,7 @@ namespace FailoverTester.Tests
 
         public void Dispose()
         {
-            if (Find<Button>("btnStop").Enabled)
+            if (!_form.IsDisposed && Find<Button>("btnStop").Enabled)
             {
                 Click("btnStop");
             }
@@ -55,6 +55,12 @@ namespace FailoverTester.Tests
             Assert.Equal(0, Row.ImageIndex);
             Assert.Equal(new[] { "", PeerEntry, "Disconnected", "-" }, Row.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
             Assert.True(Find<Button>("btnStart").Enabled);
+
+            var current = Find<TextBox>("textBoxCurrentSystemUri");
+            current.Text = "";
+            Assert.False(Find<Button>("btnStart").Enabled);
+            current.Text = NodeUri.ToString();
+            Assert.True(Find<Button>("btnStart").Enabled);
         }
 
         [Fact]
@@ -62,14 +68,17 @@ namespace FailoverTester.Tests
         {
             var textBox = Find<TextBox>("textBoxNewSystemUri");
             textBox.Focus();
-            textBox.Text = "x";
-            Click("btnAdd");
-            Assert.Single(Rows);
-            Assert.NotEmpty(((ErrorProvider)typeof(Form1).GetField("errorProvider1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_form)).GetError(textBox));
+            foreach (var malformed in new[] { "x", "http://localhost 18003" })
+            {
+                textBox.Text = malformed;
+                Click("btnAdd");
+                Assert.Single(Rows);
+                Assert.NotEmpty(((ErrorProvider)typeof(Form1).GetField("errorProvider1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_form)).GetError(textBox));
+            }
 
-            textBox.Text = "http://localhost:18003/other";
+            textBox.Text = "http://localhost:18003/";
             Click("btnAdd");
-            Assert.Equal("http://localhost:18003/other", Rows[1].SubItems[1].Text);
+            Assert.Equal("http://localhost:18003/", Rows[1].SubItems[1].Text);
         }
 
         [Fact]
@@ -97,7 +106,15 @@ namespace FailoverTester.Tests
         public void ActivateDeactivatesPeerAndReleasesLock()
         {
             StartWithPeer();
+            var release = new ManualResetEventSlim();
+            _peer.LockAnswer = () => release.Wait(TimeSpan.FromSeconds(50));
             Click("btnActivate");
+            WaitFor(() => _peer.Calls.Contains("AcquireLock"));
+            // A second click while the first holds the lock; on Windows a mouse move resets the wait cursor.
+            Cursor.Current = Cursors.Default;
+            Click("btnActivate");
+            Assert.True(Pump(() => Log.Contains("Lock was not received"), 40), "timed out");
+            release.Set();
             WaitFor(() => Find<Button>("btnActivate").Text == "Deactivate");
             Assert.Contains("Lock Aprooved by all nodes", Log);
             Assert.Contains("System was activated", Log);
@@ -156,12 +173,16 @@ namespace FailoverTester.Tests
         }
 
         [Fact]
-        public void StoppedNodeNoLongerAnswers()
+        public void StoppedOrClosedNodeNoLongerAnswers()
         {
             StartWithPeer();
             Click("btnStop");
             Assert.ThrowsAny<CommunicationException>(() => Call(client => client.HeartBeat(Message(PeerUri, State.Deactivated))));
             Assert.True(Find<Button>("btnStart").Enabled);
+
+            Click("btnStart");
+            _form.Close();
+            Assert.ThrowsAny<CommunicationException>(() => Call(client => client.HeartBeat(Message(PeerUri, State.Deactivated))));
         }
 
         [Fact]
