@@ -19,8 +19,8 @@ namespace FailoverTester
             // Handlers run synchronously on the WCF call thread, and concurrent calls may run
             // handlers in parallel.
             var mediator = FailoverServiceMediator.Instance;
-            var event_args = new FailoverServiceEventArgs(args, DateTime.Now, true);
-            mediator.OnHeartBeatArrived(event_args);
+            var eventArgs = new FailoverServiceEventArgs(args, DateTime.Now, true);
+            mediator.OnHeartBeatArrived(eventArgs);
         }
 
         public bool AcquireLock(FailoverMessageArgs args)

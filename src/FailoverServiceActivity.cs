@@ -19,7 +19,7 @@ namespace FailoverTester
 
         private ChannelFactory<IFailoverService> _clientsFactory;
         private ConcurrentDictionary<string, IFailoverService> _failoverServiceClientByClientId;
-        private CancellationTokenSource _hertBetCancellationToken;
+        private CancellationTokenSource _heartBeatCancellationTokenSource;
         private ServiceHost _host;
         private readonly object _syncObject;
         private readonly object _heartBeatLock;
@@ -50,7 +50,7 @@ namespace FailoverTester
         {
             _log = LogManager.GetLogger(currentUri.ToString());
 
-            var otherUrisArry = otherUris as Uri[] ?? otherUris.ToArray();
+            var otherUrisArray = otherUris as Uri[] ?? otherUris.ToArray();
 
             _syncObject = new object();
             _heartBeatLock = new object();
@@ -60,10 +60,10 @@ namespace FailoverTester
                 Uri = currentUri
             };
 
-            _currentClock = new LogicalVectorClock(otherUrisArry.Union(new[] {currentUri}));
+            _currentClock = new LogicalVectorClock(otherUrisArray.Union(new[] {currentUri}));
 
             _otherNodes = new ConcurrentDictionary<string, SystemState>();
-            foreach (var uri in otherUrisArry)
+            foreach (var uri in otherUrisArray)
             {
                 var systemState = new SystemState
                 {
@@ -93,15 +93,15 @@ namespace FailoverTester
 
             CreateHost();
 
-            _hertBetCancellationToken = new CancellationTokenSource();
+            _heartBeatCancellationTokenSource = new CancellationTokenSource();
 
             FailoverServiceMediator.Instance.HeartBeatArrived += OnHeartBeatArrived;
-            FailoverServiceMediator.Instance.AcquireLock += OnAquireLock;
+            FailoverServiceMediator.Instance.AcquireLock += OnAcquireLock;
             FailoverServiceMediator.Instance.ReleaseLock += OnReleaseLock;
             FailoverServiceMediator.Instance.Activate += OnActivate;
             FailoverServiceMediator.Instance.Deactivate += OnDeactivate;
 
-            Task.Factory.StartNew(SendHearBeatToAllBackGroundJob, _hertBetCancellationToken);
+            Task.Factory.StartNew(SendHeartBeatToAllBackgroundJob, _heartBeatCancellationTokenSource);
         }
         #endregion
 
@@ -139,7 +139,7 @@ namespace FailoverTester
             _log.InfoFormat("Lock was released by {0}", e.SourceUri);
         }
 
-        private void OnAquireLock(object sender, FailoverServiceAproovalEventArgs e)
+        private void OnAcquireLock(object sender, FailoverServiceAproovalEventArgs e)
         {
             UpdateClock(e.TimeStamp);
             e.IsAprooved = !_isLockBusy;
@@ -168,10 +168,10 @@ namespace FailoverTester
         #endregion
         #endregion
 
-        private void SendHearBeatToAllBackGroundJob(object obj)
+        private void SendHeartBeatToAllBackgroundJob(object obj)
         {
-            var cancelationTokenSource = (CancellationTokenSource) obj;
-            while (!cancelationTokenSource.IsCancellationRequested)
+            var cancellationTokenSource = (CancellationTokenSource) obj;
+            while (!cancellationTokenSource.IsCancellationRequested)
             {
                 _log.Debug("Call sendhearbeat by endless job");
                 SendHeartbeat();
@@ -189,46 +189,46 @@ namespace FailoverTester
 
                 Action<SystemState> body = (state) =>
                 {
-                    IFailoverService @object = null;
+                    IFailoverService client = null;
                     if (_failoverServiceClientByClientId.ContainsKey(state.Uri.ToString()))
                     {
-                        @object = _failoverServiceClientByClientId[state.Uri.ToString()];
+                        client = _failoverServiceClientByClientId[state.Uri.ToString()];
                     }
 
-                    if (@object == null)
+                    if (client == null)
                     {
                         // A channel of its own factory: aborting a failed channel may dispose its factory.
-                        @object = new ChannelFactory<IFailoverService>(_clientsFactory.Endpoint.Binding).CreateChannel(new EndpointAddress(state.Uri), state.Uri);
+                        client = new ChannelFactory<IFailoverService>(_clientsFactory.Endpoint.Binding).CreateChannel(new EndpointAddress(state.Uri), state.Uri);
                     }
 
-                    var legacyObject = (ICommunicationObject) @object;
+                    var communicationObject = (ICommunicationObject) client;
 
                     try
                     {
-                        if (legacyObject.State == CommunicationState.Created)
+                        if (communicationObject.State == CommunicationState.Created)
                         {
-                            legacyObject.Open(TimeSpan.FromSeconds(30000));
+                            communicationObject.Open(TimeSpan.FromSeconds(30000));
                         }
 
-                        if (legacyObject.State == CommunicationState.Opened)
+                        if (communicationObject.State == CommunicationState.Opened)
                         {
                             _log.DebugFormat("Sending heartbeat to {0}", state.Uri);
-                            @object.HeartBeat(CreateCurrentMessageArgs());
+                            client.HeartBeat(CreateCurrentMessageArgs());
                         }
                         else
                         {
                             //try to reopen connection
-                            legacyObject.Abort();
-                            @object = null;
+                            communicationObject.Abort();
+                            client = null;
                         }
 
-                        _failoverServiceClientByClientId[state.Uri.ToString()] = @object;
+                        _failoverServiceClientByClientId[state.Uri.ToString()] = client;
                     }
-                    catch (Exception excetpion)
+                    catch (Exception exception)
                     {
-                        _log.Error("Error while Sending Heartbeat", excetpion);
-                        legacyObject.Abort();
-                        legacyObject.Close();
+                        _log.Error("Error while Sending Heartbeat", exception);
+                        communicationObject.Abort();
+                        communicationObject.Close();
 
                         InvokeOnSystemUpdate(new FailoverServiceEventArgs(state.Uri, DateTime.MinValue, false));
                     }
@@ -381,13 +381,13 @@ namespace FailoverTester
             {
                 var otherUris = clock.GetKeys().Where(uri => uri != _currentSystem.Uri).ToList();
 
-                var shoudUpdateTimestamp = otherUris.All(uri => clock[uri] > _currentClock[uri]);
+                var shouldUpdateTimestamp = otherUris.All(uri => clock[uri] > _currentClock[uri]);
                 var concurrentTimestamps = otherUris.All(uri => clock[uri] <= _currentClock[uri]);
 
                 _log.DebugFormat("Current Clock before update {0}", _currentClock);
                 _log.DebugFormat("Other Clock  {0}", clock);
 
-                if (shoudUpdateTimestamp)
+                if (shouldUpdateTimestamp)
                 {
                     _log.Debug("Timestamp should be updated ");
                     foreach (var uri in otherUris)
@@ -426,9 +426,9 @@ namespace FailoverTester
         {
             _log.Info("Disposing system");
             _host.Close(TimeSpan.FromSeconds(30));
-            _hertBetCancellationToken.Cancel(false);
+            _heartBeatCancellationTokenSource.Cancel(false);
             FailoverServiceMediator.Instance.HeartBeatArrived -= OnHeartBeatArrived;
-            FailoverServiceMediator.Instance.AcquireLock -= OnAquireLock;
+            FailoverServiceMediator.Instance.AcquireLock -= OnAcquireLock;
             FailoverServiceMediator.Instance.ReleaseLock -= OnReleaseLock;
             FailoverServiceMediator.Instance.Activate -= OnActivate;
             FailoverServiceMediator.Instance.Deactivate -= OnDeactivate;
@@ -436,8 +436,8 @@ namespace FailoverTester
             {
                 try
                 {
-                    var legacyObject = (ICommunicationObject) failoverService;
-                    legacyObject.Close();
+                    var communicationObject = (ICommunicationObject) failoverService;
+                    communicationObject.Close();
                 }
                 catch (Exception error)
                 {

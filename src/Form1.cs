@@ -62,7 +62,7 @@ namespace FailoverTester
         private void ButtonStartClick(object sender, EventArgs e)
         {
             var selfUri = new Uri(textBoxCurrentSystemUri.Text);
-            _failoverServiceActivity = new FailoverServiceActivity(selfUri, GetSystemStates());
+            _failoverServiceActivity = new FailoverServiceActivity(selfUri, GetOtherUris());
             // Handlers are attached before Start so events raised during startup reach the form.
             _failoverServiceActivity.SystemUpdated += SystemUpdated;
             _failoverServiceActivity.Activated += OnActivated;
@@ -105,32 +105,32 @@ namespace FailoverTester
 
         private void Update(FailoverServiceEventArgs systemEventArgs)
         {
-            foreach (var o in listView1.Items.Cast<ListViewItem>())
+            foreach (var item in listView1.Items.Cast<ListViewItem>())
             {
                 // Rows are matched as URIs, so a row entered without the trailing slash that
                 // SourceUri.ToString() adds still updates.
-                if (new Uri(o.SubItems[1].Text) == systemEventArgs.SourceUri)
+                if (new Uri(item.SubItems[1].Text) == systemEventArgs.SourceUri)
                 {
                     if (systemEventArgs.IsConnected)
                     {
                         // Image indexes follow the image lists: 0 red for disconnected, 1 yellow
                         // for connected but not activated, 2 green for activated.
-                        o.ImageIndex = (systemEventArgs.State == State.Activated) ? 2 : 1;
-                        o.SubItems[2].Text = systemEventArgs.State.ToString();
+                        item.ImageIndex = (systemEventArgs.State == State.Activated) ? 2 : 1;
+                        item.SubItems[2].Text = systemEventArgs.State.ToString();
                     }
                     else
                     {
-                        o.ImageIndex = 0;
-                        o.SubItems[2].Text = Disconnected;
+                        item.ImageIndex = 0;
+                        item.SubItems[2].Text = Disconnected;
                     }
                     // DateTime.MinValue means no heartbeat has been received yet, so the column is
                     // left blank rather than showing that date.
-                    o.SubItems[3].Text = (systemEventArgs.RecievedTime == DateTime.MinValue) ? string.Empty : systemEventArgs.RecievedTime.ToString(CultureInfo.InvariantCulture);
+                    item.SubItems[3].Text = (systemEventArgs.RecievedTime == DateTime.MinValue) ? string.Empty : systemEventArgs.RecievedTime.ToString(CultureInfo.InvariantCulture);
                 }
             }
         }
 
-        public IEnumerable<Uri> GetSystemStates()
+        public IEnumerable<Uri> GetOtherUris()
         {
             // The peer list is captured once at start; new Uri throws UriFormatException if any
             // row's text is not an absolute URI.
@@ -166,12 +166,12 @@ namespace FailoverTester
             }
         }
 
-        private void textBoxHostName_Validating(object sender, CancelEventArgs e)
+        private void textBoxNewSystemUri_Validating(object sender, CancelEventArgs e)
         {
             ValidateHost(e, textBoxNewSystemUri);
         }
 
-        private void textBoxCurrentSystemPort_Validating(object sender, CancelEventArgs e)
+        private void textBoxCurrentSystemUri_Validating(object sender, CancelEventArgs e)
         {
             ValidateHost(e, textBoxCurrentSystemUri);
         }
@@ -209,7 +209,7 @@ namespace FailoverTester
             RefreshState();
         }
 
-        private void textBoxHostName_TextChanged(object sender, EventArgs e)
+        private void textBoxUri_TextChanged(object sender, EventArgs e)
         {
             RefreshState();
         }
@@ -373,8 +373,8 @@ namespace FailoverTester
             textBoxCurrentSystemUri.Name = "textBoxCurrentSystemUri";
             textBoxCurrentSystemUri.Size = new Size(492, 20);
             textBoxCurrentSystemUri.TabIndex = 8;
-            textBoxCurrentSystemUri.TextChanged += textBoxHostName_TextChanged;
-            textBoxCurrentSystemUri.Validating += textBoxCurrentSystemPort_Validating;
+            textBoxCurrentSystemUri.TextChanged += textBoxUri_TextChanged;
+            textBoxCurrentSystemUri.Validating += textBoxCurrentSystemUri_Validating;
             // 
             // label5
             // 
@@ -403,8 +403,8 @@ namespace FailoverTester
             textBoxNewSystemUri.Name = "textBoxNewSystemUri";
             textBoxNewSystemUri.Size = new Size(436, 20);
             textBoxNewSystemUri.TabIndex = 10;
-            textBoxNewSystemUri.TextChanged += textBoxHostName_TextChanged;
-            textBoxNewSystemUri.Validating += textBoxHostName_Validating;
+            textBoxNewSystemUri.TextChanged += textBoxUri_TextChanged;
+            textBoxNewSystemUri.Validating += textBoxNewSystemUri_Validating;
             // 
             // btnAdd
             // 

@@ -18,7 +18,7 @@ namespace FailoverTester
         [STAThread]
         private static void Main(string[] args)
         {
-            FileLogService();
+            ConfigureFileLog();
            
             log = LogManager.GetLogger("Program");
 
@@ -42,11 +42,11 @@ namespace FailoverTester
 
         private static void CurrentDomainOnUnhandledException(object sender, UnhandledExceptionEventArgs unhandledExceptionEventArgs)
         {
-            var exeption = unhandledExceptionEventArgs.ExceptionObject as Exception;
-            System.Windows.Forms.MessageBox.Show(exeption.ToString());
+            var exception = unhandledExceptionEventArgs.ExceptionObject as Exception;
+            System.Windows.Forms.MessageBox.Show(exception.ToString());
         }
 
-        private static void FileLogService()
+        private static void ConfigureFileLog()
         {
             var basePath = AppDomain.CurrentDomain.RelativeSearchPath ?? AppDomain.CurrentDomain.BaseDirectory;
 
