@@ -18,9 +18,8 @@ namespace FailoverTester
         {
             // Handlers run synchronously on the WCF call thread, and concurrent calls may run
             // handlers in parallel.
-            var mediator = FailoverServiceMediator.Instance;
             var eventArgs = new FailoverServiceEventArgs(args, DateTime.Now, true);
-            mediator.OnHeartBeatArrived(eventArgs);
+            FailoverServiceMediator.Instance.OnHeartBeatArrived(eventArgs);
         }
 
         public bool AcquireLock(FailoverMessageArgs args)

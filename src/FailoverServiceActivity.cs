@@ -185,9 +185,7 @@ namespace FailoverTester
 
             if (Monitor.TryEnter(_heartBeatLock, TimeSpan.FromSeconds(60)))
             {
-                var otherNodesStates = _otherNodes.Values;
-
-                Action<SystemState> body = (state) =>
+                Parallel.ForEach(_otherNodes.Values, state =>
                 {
                     IFailoverService client = null;
                     if (_failoverServiceClientByClientId.ContainsKey(state.Uri.ToString()))
@@ -232,8 +230,7 @@ namespace FailoverTester
 
                         InvokeOnSystemUpdate(new FailoverServiceEventArgs(state.Uri, DateTime.MinValue, false));
                     }
-                };
-                Parallel.ForEach(otherNodesStates, body);
+                });
 
                 Monitor.Exit(_heartBeatLock);
             }

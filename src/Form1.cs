@@ -134,8 +134,7 @@ namespace FailoverTester
         {
             // The peer list is captured once at start; new Uri throws UriFormatException if any
             // row's text is not an absolute URI.
-            List<Uri> systemStates = listView1.Items.Cast<ListViewItem>().Select(listViewItem => new Uri(listViewItem.SubItems[1].Text)).ToList();
-            return systemStates.AsReadOnly();
+            return listView1.Items.Cast<ListViewItem>().Select(listViewItem => new Uri(listViewItem.SubItems[1].Text)).ToList().AsReadOnly();
         }
 
         private void btnStop_Click(object sender, EventArgs e)
@@ -191,8 +190,7 @@ namespace FailoverTester
 
         private void btnAdd_Click(object sender, EventArgs e)
         {
-            string text = textBoxNewSystemUri.Text;
-            AddNewItem(text);
+            AddNewItem(textBoxNewSystemUri.Text);
         }
 
         private void AddNewItem(string text)
@@ -262,10 +260,8 @@ namespace FailoverTester
 
         private void btnRemove_Click(object sender, EventArgs e)
         {
-            var selectedItems = listView1.SelectedItems;
             // Remove is enabled only when exactly one item is selected, so index 0 exists.
-            var item = selectedItems[0];
-            listView1.Items.Remove(item);
+            listView1.Items.Remove(listView1.SelectedItems[0]);
             RefreshState();
         }
 
