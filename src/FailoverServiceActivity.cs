@@ -422,7 +422,7 @@ namespace FailoverTester
         public void Dispose()
         {
             _log.Info("Disposing system");
-            _host.Close(TimeSpan.FromSeconds(30));
+            _host.Close(TimeSpan.FromSeconds(HostCloseTimeInSeconds));
             _heartBeatCancellationTokenSource.Cancel(false);
             FailoverServiceMediator.Instance.HeartBeatArrived -= OnHeartBeatArrived;
             FailoverServiceMediator.Instance.AcquireLock -= OnAcquireLock;
